@@ -28,7 +28,7 @@ internal static class SpellAudio
         }
     }
 
-    private static AudioClip Decode(string id, byte[] bytes)
+    internal static AudioClip Decode(string id, byte[] bytes)
     {
         using BinaryReader reader = new BinaryReader(new MemoryStream(bytes));
         // Only the RIFF/WAVE container is accepted; the RIFF size field that follows is read and
