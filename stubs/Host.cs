@@ -139,7 +139,8 @@ namespace RoR2
         }
         /// The stage start: the body's pod drops onto the body's spot with the body seated (Descent, riding
         /// inside), lands and opens (Landed, PreRelease, Release). Returns the pod, waiting for Interact.
-        public static GameObject ArriveInPod(CharacterBody body, float height = 30f, float fallSeconds = 1.5f)
+        /// midFall, if given, sees the pod once halfway down.
+        public static GameObject ArriveInPod(CharacterBody body, float height = 30f, float fallSeconds = 1.5f, Action<GameObject> midFall = null)
         {
             Vector3 ground = body.footPosition, seat = body.transform.position - ground;
             var pod = Object.Instantiate(body.preferredPodPrefab, ground + Vector3.up * height, Quaternion.identity);
@@ -152,6 +153,7 @@ namespace RoR2
                 pod.transform.position = ground + Vector3.up * height * (1f - t / fallSeconds);
                 body.transform.position = pod.transform.position + seat;
                 EngineLoop.Frame();
+                if (midFall != null && t + 0.02f > fallSeconds * 0.5f) { midFall(pod); midFall = null; }
             }
             pod.transform.position = ground;
             body.transform.position = ground + seat;
