@@ -43,11 +43,11 @@ internal static partial class Example
             + ", motor on " + body.characterMotor.enabled);
         int voices = WindowsAudio.WinmmDevice.Voices().Count;
         Host.Step(2.1f);
+        Print("closing sound: " + Named("WarlockWindowsVoiceMaterialize")?.name + ", new Windows voices " + (WindowsAudio.WinmmDevice.Voices().Count - voices));
         Print("after 2 s: model hidden " + (character.invisibilityCount > 0) + ", at rest " + (model.localPosition == rest)
             + ", body state " + EntityStateMachine.FindByCustomName(body.gameObject, "Body").state.GetType().Name
             + ", motor on " + body.characterMotor.enabled + ", primary press fired " + Host.Press(body, SkillSlot.Primary)
             + ", health " + body.healthComponent.health);
-        Print("closing sound: " + Named("WarlockWindowsVoiceMaterialize")?.name + ", new Windows voices " + (WindowsAudio.WinmmDevice.Voices().Count - voices));
         Object.Destroy(pod);
         Object.Destroy(body.gameObject);
         Host.Step(0.02f);

@@ -16,7 +16,7 @@ internal static partial class Example
         first.name = "MonsterA"; second.name = "MonsterB";
         var hex = GameContent.Buffs.First(b => b.name == "WarlockHex");
         Host.Step(0.1f);
-        System.Action<DamageReport> onDamage = r => Print("  hit " + r.victim.name + " for " + r.damageDealt + " (" + r.damageInfo.damageColorIndex + "), health " + r.victim.health);
+        System.Action<DamageReport> onDamage = r => Print("  hit " + r.victim.name + " for " + r.damageDealt + " (" + r.damageInfo.damageColorIndex + "), health now " + r.victim.health);
         System.Action<DamageReport> onDeath = r => Print("  " + r.victim.name + " died, killed by " + r.attacker.name);
         GlobalEventManager.onServerDamageDealt += onDamage;
         GlobalEventManager.onCharacterDeathServer += onDeath;
@@ -26,8 +26,8 @@ internal static partial class Example
         var beam = Object.FindObjectsOfType<EldritchBeamVisual>().First().GetComponent<EffectComponent>().effectData;
         Print("MonsterA health after: " + first.healthComponent.health + "; beam from " + beam.start + " (muzzle " + warlock.corePosition + ") to " + beam.origin);
         Print("Hex pressed during the Blast's recovery: fired " + Host.Press(warlock, SkillSlot.Secondary));
-        Host.Step(0.8f);
-        Print("Hex after recovery: fired " + Host.Press(warlock, SkillSlot.Secondary) + "; MonsterA buff " + first.HasBuff(hex)
+        Host.Step(0.85f);
+        Print("Hex after recovery (hits marked Void are the Hex bonus): fired " + Host.Press(warlock, SkillSlot.Secondary) + "; MonsterA buff " + first.HasBuff(hex)
             + ", hex visuals " + Object.FindObjectsOfType<HexVisual>().Length);
         for (int shot = 2; first.healthComponent.alive && shot < 6; shot++)
         {
@@ -39,7 +39,7 @@ internal static partial class Example
             + "; detonation visuals " + Object.FindObjectsOfType<CurseDetonationVisual>().Length);
 
         Host.Step(8f);
-        Host.Aim(warlock, Vector3.back);
+        Host.Aim(warlock, -Vector3.forward);
         Print("Hex at empty space: fired " + Host.Press(warlock, SkillSlot.Secondary) + "; bodies with the Hex buff "
             + Object.FindObjectsOfType<CharacterBody>().Count(b => b.HasBuff(hex)) + ", hex visuals " + Object.FindObjectsOfType<HexVisual>().Length);
         GlobalEventManager.onServerDamageDealt -= onDamage;

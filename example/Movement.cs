@@ -13,8 +13,8 @@ internal static partial class Example
         var wall = Host.Wall(new Vector3(40f, 2f, -8f), new Vector3(12f, 4f, 1f));
         Section("Shadow Step: blink toward the aim (wall face at z=-7.5)");
         Step(warlock, new Vector3(40f, 0f, 0f), Vector3.right, "open floor");
-        Step(warlock, new Vector3(40f, 0f, -3f), Vector3.back, "wall 4.5 m ahead");
-        Step(warlock, new Vector3(40f, 0f, -6.9f), Vector3.back, "point-blank into the wall");
+        Step(warlock, new Vector3(40f, 0f, -3f), -Vector3.forward, "wall 4.5 m ahead");
+        Step(warlock, new Vector3(40f, 0f, -6.9f), -Vector3.forward, "point-blank into the wall");
         Object.Destroy(wall);
 
         Section("Ritual: a zone under two monsters, an ally inside");
@@ -27,12 +27,14 @@ internal static partial class Example
         Print("press Special: " + Host.Press(caster, SkillSlot.Special));
         Host.Step(0.02f);
         var zone = Object.FindObjectsOfType<HadarZone>()[0];
-        Print("zone at " + zone.transform.position);
-        for (float t = 0.25f; t < 7.5f; t += 0.5f)
+        float cast = Time.time;
+        Print("zone at " + zone.transform.position + "; buildup 0.5 s, ticks every 0.5 s, HadarDuration 6 s (defaults)");
+        Host.Step(0.23f);
+        for (int i = 0; i < 15; i++)
         {
             Host.Step(0.5f);
             bool live = zone;
-            Print("t=" + t.ToString("0.00") + "s zone " + (live ? "up" : "gone") + ", monsters " + a.healthComponent.health + " / "
+            Print("t=" + (Time.time - cast).ToString("0.00") + "s zone " + (live ? "up" : "gone") + ", monsters " + a.healthComponent.health + "/"
                 + b.healthComponent.health + " hp, Slow50 " + a.HasBuff(RoR2Content.Buffs.Slow50) + "/" + b.HasBuff(RoR2Content.Buffs.Slow50)
                 + "; ally " + ally.healthComponent.health + " hp, Slow50 " + ally.HasBuff(RoR2Content.Buffs.Slow50));
             if (!live) break;
