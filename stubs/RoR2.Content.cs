@@ -76,14 +76,8 @@ namespace RoR2
     }
     public static partial class SurvivorCatalog
     {
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => GameContent.Survivors;
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body) =>
             body ? GameContent.Survivors.FirstOrDefault(s => s && s.bodyPrefab == body) : null;
-    }
-    public static partial class BuffCatalog
-    {
-        public static BuffDef GetBuffDef(BuffIndex buffIndex) =>
-            buffIndex >= 0 && (int)buffIndex < GameContent.Buffs.Count ? GameContent.Buffs[(int)buffIndex] : null;
     }
     public static partial class UnlockableCatalog
     {

@@ -253,7 +253,6 @@ namespace RoR2
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef =>
             _skillFamily && _skillFamily.variants != null && _skillFamily.variants.Length > 0 ? _skillFamily.variants[0].skillDef : null;
-        public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
         // A new SkillDef in the slot (the family was replaced) starts with full stock.
         private SkillDef Current()
         {
@@ -265,11 +264,6 @@ namespace RoR2
             castMachine = null;
             castState = null;
             return def;
-        }
-        public bool IsReady()
-        {
-            var def = Current();
-            return def && stock >= def.requiredStock;
         }
         /// <summary>Enters the skill's state if stock and the machine's running state allow it; true when it did.</summary>
         public bool ExecuteIfReady()

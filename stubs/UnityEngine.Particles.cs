@@ -114,9 +114,7 @@ namespace UnityEngine
             public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => ps.rateOverDistance; set => ps.rateOverDistance = value; }
-            public int burstCount => ps.bursts.Length;
             public void SetBursts(Burst[] bursts) => ps.bursts = (Burst[])bursts.Clone();
-            public Burst GetBurst(int index) => ps.bursts[index];
         }
 
         public partial struct ShapeModule

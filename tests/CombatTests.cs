@@ -33,7 +33,7 @@ public sealed class CombatTests : HostTest
         victim.TakeDamage(new DamageInfo { attacker = attacker, damage = damage, position = victim.body.corePosition });
 
     [Fact]
-    public void EldritchBlast_HitsTheAimedEnemy_BeamFromMuzzleToHit_CooldownAfterRecovery()
+    public void EldritchBlastHitsTheAimedEnemyBeamFromMuzzleToHitCooldownAfterRecovery()
     {
         Arena();
         var target = Monster(0f, 6f);
@@ -56,7 +56,7 @@ public sealed class CombatTests : HostTest
     }
 
     [Fact]
-    public void Hex_WaitsForTheBlast_BonusOnHits_KillDetonatesOnNeighbour()
+    public void HexWaitsForTheBlastBonusOnHitsKillDetonatesOnNeighbour()
     {
         Arena();
         var first = Monster(0f, 6f);
@@ -83,7 +83,7 @@ public sealed class CombatTests : HostTest
     }
 
     [Fact]
-    public void Hex_MarksTheEnemyNearestTheCrosshair_NotBehindAWallOrBeyond12Degrees()
+    public void HexMarksTheEnemyNearestTheCrosshairNotBehindAWallOrBeyond12Degrees()
     {
         Arena();
         // nine is nearer than five but further from the crosshair.
@@ -109,7 +109,7 @@ public sealed class CombatTests : HostTest
     }
 
     [Fact]
-    public void HexBonus_OnlyForTheCastersHitsOnTheHexedTarget_WhileTheHexRuns()
+    public void HexBonusOnlyForTheCastersHitsOnTheHexedTargetWhileTheHexRuns()
     {
         Arena();
         var hexed = Monster(0f, 6f);
@@ -138,7 +138,7 @@ public sealed class CombatTests : HostTest
     }
 
     [Fact]
-    public void HexDetonation_ChainsThroughHexedNeighbours_NotForOthersKillsOrAfterExpiry()
+    public void HexDetonationChainsThroughHexedNeighboursNotForOthersKillsOrAfterExpiry()
     {
         Arena();
         float blast = warlock.damage * Plugin.HexDeathDamage.Value;
@@ -173,7 +173,7 @@ public sealed class CombatTests : HostTest
     }
 
     [Fact]
-    public void CurseDetonations_QueuesNestedDetonations_AndRecoversAfterAThrow()
+    public void CurseDetonationsQueuesNestedDetonationsAndRecoversAfterAThrow()
     {
         var detonations = new CurseDetonations<int>();
         var cursed = new HashSet<int> { 1, 2, 3, 4, 5 };

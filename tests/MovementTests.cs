@@ -50,7 +50,7 @@ public class MovementTests : HostTest
     }
 
     [Fact]
-    public void ShadowStep_BlinksStepDistanceAlongAim_HiddenWhileSliding_CappedAt25()
+    public void ShadowStepBlinksStepDistanceAlongAimHiddenWhileSlidingCappedAt25()
     {
         Stage("[Misty Step]", "Maximum range metres = 10");
         var body = Spawn(Vector3.zero);
@@ -73,7 +73,7 @@ public class MovementTests : HostTest
     }
 
     [Fact]
-    public void ShadowStep_CasterDyingMidSlide_StopsAndRestoresModelAndHurtboxes()
+    public void ShadowStepCasterDyingMidSlideStopsAndRestoresModelAndHurtboxes()
     {
         Stage();
         var body = Spawn(Vector3.zero);
@@ -91,7 +91,7 @@ public class MovementTests : HostTest
     }
 
     [Fact]
-    public void ShadowStep_StopsShortOfWallsAndCurbs_LandsOnAimedFloor_PointBlankDoesNotMove()
+    public void ShadowStepStopsShortOfWallsAndCurbsLandsOnAimedFloorPointBlankDoesNotMove()
     {
         Stage();
         Host.Wall(new Vector3(0f, 2f, -8f), new Vector3(12f, 4f, 1f)); // face at z = -7.5
@@ -141,7 +141,7 @@ public class MovementTests : HostTest
     }
 
     [Fact]
-    public void Ritual_BuildupThenTicks_SlowsEnemiesNotAllies_EndsAfterDurationFromEruption()
+    public void RitualBuildupThenTicksSlowsEnemiesNotAlliesEndsAfterDurationFromEruption()
     {
         Stage("[Hunger of Hadar]", "Duration seconds = 2.2", "Damage coefficient per second = 3", "Expanded radius metres = 5");
         var caster = Spawn(new Vector3(0f, 0f, -12f));
@@ -165,7 +165,7 @@ public class MovementTests : HostTest
     }
 
     [Fact]
-    public void Ritual_AttackSpeedWidensRadiusAndQuickensTicks_NotTheTickDamage()
+    public void RitualAttackSpeedWidensRadiusAndQuickensTicksNotTheTickDamage()
     {
         Stage();
         var caster = Spawn(new Vector3(0f, 0f, -12f));
@@ -187,7 +187,7 @@ public class MovementTests : HostTest
     }
 
     [Fact]
-    public void Ritual_EndsAtOnceWhenItsOwnerDies()
+    public void RitualEndsAtOnceWhenItsOwnerDies()
     {
         Stage();
         var caster = Spawn(new Vector3(0f, 0f, -12f));
