@@ -12,19 +12,23 @@ public sealed class AudioTests : HostTest
     private const int SilentClipBytes = 22050 / 4 * 2;
 
     [Fact]
-    public void WindowsPlaybackSendsTheWholeClipAndLoopsEndWithTheirParent()
+    public void WindowsPlaybackSendsTheWholeClipAndLoopsEndWithTheirParentOrShutdown()
     {
         Boot();
         SpellAudio.Play("Blast", Vector3.zero, .7f);
         var parent = new GameObject("Zone");
         SpellAudio.Loop("HadarLoop", parent, .16f);
+        SpellAudio.Loop("HadarCharge", new GameObject("Buildup"), .4f);
         var voices = WinmmDevice.Voices();
-        Assert.Equal(2, voices.Count);
+        Assert.Equal(3, voices.Count);
         Assert.All(voices, voice => Assert.Equal((1, 1, 22050, 16, (long)SilentClipBytes), (voice.format, voice.channels, voice.rate, voice.bits, voice.bytes)));
-        Assert.Equal(new[] { false, true }, voices.Select(voice => voice.loop));
+        Assert.Equal(new[] { false, true, true }, voices.Select(voice => voice.loop));
         Host.Step(1f);
-        Assert.Equal(new[] { true, false }, WinmmDevice.Voices().Select(voice => voice.closed));
+        Assert.Equal(new[] { true, false, false }, WinmmDevice.Voices().Select(voice => voice.closed));
         Object.Destroy(parent);
+        Host.Step(.1f);
+        Assert.Equal(new[] { true, true, false }, WinmmDevice.Voices().Select(voice => voice.closed));
+        Host.Shutdown(Plugin);
         Host.Step(.1f);
         Assert.All(WinmmDevice.Voices(), voice => Assert.True(voice.closed));
     }
