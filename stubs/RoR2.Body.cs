@@ -225,7 +225,8 @@ namespace RoR2
                 Vector3 c = samples == 0 ? a : Vector3.Lerp(a, b, i / (float)samples);
                 float along = Vector3.Dot(c - origin, direction);
                 float miss = (origin + direction * along - c).sqrMagnitude;
-                if (miss > reach * reach) continue;
+                // Missed, or wholly behind the origin; a ray that starts inside enters at 0.
+                if (miss > reach * reach || along + Mathf.Sqrt(reach * reach - miss) < 0f) continue;
                 float entry = Mathf.Max(0f, along - Mathf.Sqrt(reach * reach - miss));
                 if (entry <= maxDistance && (best < 0f || entry < best)) best = entry;
             }

@@ -133,13 +133,13 @@ namespace UnityEngine
             if (c is Behaviour b) EngineLoop.Track(b);
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        /// Attaches a new component: OnAttached, then Awake and OnEnable when the object is active.
+        /// Attaches a new component: OnAttached, then OnActivated (Awake and OnEnable) when the object is active.
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
             AttachRaw(c);
             c.OnAttached();
-            if (c is Behaviour b && activeInHierarchy) b.Wake();
+            if (activeInHierarchy) c.OnActivated();
             return c;
         }
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.isDestroyed && type.IsInstanceOfType(c));
@@ -235,6 +235,8 @@ namespace UnityEngine
         public Transform transform => go.transform;
         /// Called by AddComponent right after attaching, before Awake/OnEnable (not for Instantiate copies).
         internal virtual void OnAttached() { }
+        /// Called each time the component becomes active in the hierarchy (behaviours wake here).
+        internal virtual void OnActivated() { }
         public T GetComponent<T>() => go.GetComponent<T>();
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -287,7 +289,7 @@ namespace UnityEngine
         }
         public bool isActiveAndEnabled => isRunning && !isDestroyed;
         /// Becoming active in the hierarchy: Awake the first time, then OnEnable when enabled.
-        internal void Wake()
+        internal override void OnActivated()
         {
             if (!isAwake)
             {
@@ -534,11 +536,11 @@ namespace UnityEngine
             if (nowActive) Activate(g);
             else Deactivate(g);
         }
-        /// Awake/OnEnable on each behaviour of a subtree that just became active, depth first.
+        /// OnActivated (Awake/OnEnable on behaviours) on each component of a subtree that just became active, depth first.
         internal static void Activate(GameObject g)
         {
             foreach (Component c in g.components.ToArray())
-                if (c is Behaviour b && !b.isDestroyed && g.activeInHierarchy) b.Wake();
+                if (!c.isDestroyed && g.activeInHierarchy) c.OnActivated();
             foreach (Transform child in g.transform.children.ToArray())
                 if (child.go.activeInHierarchy) Activate(child.go);
         }

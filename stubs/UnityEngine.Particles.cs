@@ -42,11 +42,15 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
-        /// AddComponent also adds the renderer and starts playing (playOnAwake is on by default).
+        /// AddComponent also adds the renderer.
         internal override void OnAttached()
         {
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
-            isPlaying = isEmitting = true;
+        }
+        /// Becoming active in the scene starts a system set to play on awake (the default).
+        internal override void OnActivated()
+        {
+            if (playOnAwake) isPlaying = isEmitting = true;
         }
         ParticleSystem[] Targets(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (var p in Targets(withChildren)) p.isPlaying = p.isEmitting = true; }

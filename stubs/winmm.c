@@ -9,11 +9,13 @@
 #include <string.h>
 #include <unistd.h>
 
+#pragma pack(push, 1)
 typedef struct {
     uint16_t wFormatTag, nChannels;
     uint32_t nSamplesPerSec, nAvgBytesPerSec;
     uint16_t nBlockAlign, wBitsPerSample, cbSize;
 } WAVEFORMATEX;
+#pragma pack(pop)
 
 typedef struct wavehdr_tag {
     char *lpData;
@@ -33,6 +35,7 @@ typedef struct {
 
 #define WHDR_PREPARED 0x2
 #define WHDR_BEGINLOOP 0x4
+#define WHDR_ENDLOOP 0x8
 static char folder[4096];
 static int voices;
 
@@ -78,7 +81,7 @@ uint32_t waveOutWrite(Voice *device, WAVEHDR *header, uint32_t size)
 {
     (void)size;
     device->bytes += header->dwBufferLength;
-    if (header->dwFlags & WHDR_BEGINLOOP) device->loops = 1;
+    if ((header->dwFlags & (WHDR_BEGINLOOP | WHDR_ENDLOOP)) == (WHDR_BEGINLOOP | WHDR_ENDLOOP)) device->loops = 1;
     if (device->format.wBitsPerSample == 16)
         for (uint32_t i = 0; i + 1 < header->dwBufferLength; i += 2) {
             int sample = (int16_t)((uint8_t)header->lpData[i] | ((uint8_t)header->lpData[i + 1] << 8));

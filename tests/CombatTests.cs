@@ -36,6 +36,7 @@ public sealed class CombatTests : HostTest
     public void EldritchBlastHitsTheAimedEnemyBeamFromMuzzleToHitCooldownAfterRecovery()
     {
         Arena();
+        var behind = Monster(0f, -10f);
         var target = Monster(0f, 6f);
         Host.Step(0.1f);
         Ray aim = Host.AimAt(warlock, target.body.corePosition);
@@ -43,6 +44,10 @@ public sealed class CombatTests : HostTest
         Assert.True(Host.Press(warlock, SkillSlot.Primary));
 
         Assert.Equal(110f - warlock.damage * Plugin.BlastDamage.Value, target.health, 3);
+        Assert.Equal(110f, behind.health);
+        var wisps = Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "OccultImpactWisps").ToArray();
+        Assert.Equal(2, wisps.Length);
+        Assert.All(wisps, p => Assert.True(p.isPlaying));
         var beam = Object.FindObjectsOfType<EldritchBeamVisual>().Single().GetComponent<EffectComponent>().effectData;
         Assert.Equal(aim.origin, beam.start);
         // The beam ends where the 0.4 m bullet meets the 0.4 m hurtbox, 6 m ahead.

@@ -57,6 +57,9 @@ public class MovementTests : HostTest
         Vector3 aim = new Vector3(3f, 0f, 4f).normalized;
         Host.Aim(body, aim);
         Assert.True(Host.Press(body, SkillSlot.Utility));
+        var mist = Object.FindObjectsOfType<ParticleSystem>().Single(p => p.name == "WarlockMistyStepCloud(Clone)");
+        Near(Vector3.up, mist.transform.position);
+        Assert.True(mist.isPlaying);
         Host.Step(0.2f);
         Assert.True(Sliding(body));
         Assert.Equal(1, Model(body).invisibilityCount);
