@@ -29,15 +29,10 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
     }
     public static partial class Paths
@@ -119,8 +114,6 @@ namespace BepInEx.Configuration
     }
     public abstract partial class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -128,7 +121,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue must be lower than maxValue");
             MinValue = minValue;
@@ -150,7 +143,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile;
@@ -184,7 +177,7 @@ namespace BepInEx.Configuration
                 ConfigFile.OnSettingChanged();
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
         internal override void SetSerializedValue(string text)
         {
             try { value = (T)ClampValue(ConfigFile.Read(text, typeof(T))); }
@@ -202,7 +195,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin owner;
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = Path.GetFullPath(configPath);

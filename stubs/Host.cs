@@ -14,7 +14,6 @@ namespace RoR2
 {
     public enum SkillSlot
     {
-        None = -1,
         Primary,
         Secondary,
         Utility,

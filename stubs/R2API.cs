@@ -65,19 +65,9 @@ namespace R2API
         }
         public static bool AddSkillDef(SkillDef skillDef) => Add(GameContent.Skills, skillDef, "SkillDef");
         public static bool AddSkillFamily(SkillFamily skillFamily) => Add(GameContent.SkillFamilies, skillFamily, "SkillFamily");
-        public static bool AddBuffDef(BuffDef buffDef)
-        {
-            if (!Add(GameContent.Buffs, buffDef, "BuffDef")) return false;
-            buffDef.buffIndex = (BuffIndex)(GameContent.Buffs.Count - 1);
-            return true;
-        }
+        public static bool AddBuffDef(BuffDef buffDef) => Add(GameContent.Buffs, buffDef, "BuffDef");
         public static bool AddEffect(GameObject effect) => Add(GameContent.Effects, effect, "effect prefab");
-        public static bool AddUnlockableDef(UnlockableDef unlockableDef)
-        {
-            if (!Add(GameContent.Unlockables, unlockableDef, "UnlockableDef")) return false;
-            unlockableDef.index = (UnlockableIndex)(GameContent.Unlockables.Count - 1);
-            return true;
-        }
+        public static bool AddUnlockableDef(UnlockableDef unlockableDef) => Add(GameContent.Unlockables, unlockableDef, "UnlockableDef");
         public static SerializableEntityStateType AddEntityState(Type entityStateType, out bool wasAdded)
         {
             wasAdded = Add(GameContent.EntityStates, entityStateType, "entity state type");

@@ -32,10 +32,6 @@ namespace RoR2
     {
         public TeamIndex teamIndex = TeamIndex.None;
     }
-    public enum BuffIndex
-    {
-        None = -1
-    }
     public partial class BuffDef : ScriptableObject
     {
         public bool isDebuff;
@@ -43,7 +39,6 @@ namespace RoR2
         public bool isHidden;
         public Color buffColor = Color.white;
         public Sprite iconSprite;
-        public BuffIndex buffIndex = BuffIndex.None;
     }
     public static partial class RoR2Content
     {
@@ -82,7 +77,6 @@ namespace RoR2
         public Texture portraitIcon;
         public GameObject preferredPodPrefab;
         public BodyIndex bodyIndex;
-        private float aimTimer;
         // Made lazily, so a prefab copy never shares a live body's buffs.
         private Dictionary<BuffDef, float> timedBuffs;
         private static readonly System.Random critRandom = new System.Random(1);
@@ -123,7 +117,8 @@ namespace RoR2
         public bool hasEffectiveAuthority => true;
         /// <summary>True with a chance of <see cref="crit"/> percent.</summary>
         public bool RollCrit() => crit > 0f && critRandom.NextDouble() * 100.0 < crit;
-        public void SetAimTimer(float duration) { aimTimer = duration; }
+        /// <summary>Nothing turns the model to the aim here, so the timer is not kept.</summary>
+        public void SetAimTimer(float duration) { }
         /// <summary>Non-stacking: gives the buff, or extends its timer to the longer duration.</summary>
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
@@ -135,7 +130,6 @@ namespace RoR2
         public bool HasBuff(BuffDef buffDef) => buffDef && timedBuffs != null && timedBuffs.ContainsKey(buffDef);
         private void FixedUpdate()
         {
-            if (aimTimer > 0f) aimTimer -= Time.fixedDeltaTime;
             if (timedBuffs == null || timedBuffs.Count == 0) return;
             foreach (BuffDef buff in new List<BuffDef>(timedBuffs.Keys))
             {
@@ -175,7 +169,6 @@ namespace RoR2
     public partial class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
         /// <summary>
         /// The hurtbox as a world segment a-b with a radius, read from its SphereCollider or (upright)
         /// CapsuleCollider; without either, a 0.5 radius point at the transform.

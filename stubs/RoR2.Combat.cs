@@ -14,16 +14,12 @@ namespace RoR2
     }
     public enum DamageColorIndex
     {
-        Default,
-        Poison,
-        Heal,
-        Void
+        Default = 0,
+        Void = 3
     }
     public enum AttackerFiltering
     {
-        Default,
-        AlwaysHit,
-        NeverHitSelf
+        NeverHitSelf = 2
     }
     public partial class DamageInfo
     {
@@ -42,9 +38,7 @@ namespace RoR2
     public partial class DamageReport
     {
         public HealthComponent victim;
-        public CharacterBody victimBody;
         public GameObject attacker;
-        public CharacterBody attackerBody;
         public DamageInfo damageInfo;
         /// <summary>The damage the hit took off (twice the damage on a crit), overkill included.</summary>
         public float damageDealt;
@@ -53,9 +47,7 @@ namespace RoR2
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            victimBody = victim ? victim.body : null;
             attacker = damageInfo.attacker;
-            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
         }
     }
     public static partial class GlobalEventManager
@@ -224,9 +216,8 @@ namespace RoR2
     {
         public enum SortMode
         {
-            None,
-            Distance,
-            Angle
+            Distance = 1,
+            Angle = 2
         }
         public CharacterBody viewer;
         public Vector3 searchOrigin;

@@ -18,10 +18,6 @@ namespace RoR2
     {
         None = -1
     }
-    public enum UnlockableIndex
-    {
-        None = -1
-    }
     /// <summary>Everything registered through R2API's ContentAddition, in order (an index is a position here).</summary>
     public static partial class GameContent
     {
@@ -122,33 +118,21 @@ namespace RoR2
     {
         public string cachedName;
         public string nameToken;
-        public UnlockableIndex index = UnlockableIndex.None;
     }
     [AttributeUsage(AttributeTargets.Class)]
     public partial class RegisterAchievementAttribute : Attribute
     {
-        public readonly string identifier;
         public readonly string unlockableRewardIdentifier;
-        public readonly string prerequisiteAchievementIdentifier;
-        public readonly uint lunarCoinReward;
-        public readonly Type serverTrackerType;
         public RegisterAchievementAttribute(string identifier, string unlockableRewardIdentifier, string prerequisiteAchievementIdentifier,
             uint lunarCoinReward, Type serverTrackerType = null)
         {
-            this.identifier = identifier;
             this.unlockableRewardIdentifier = unlockableRewardIdentifier;
-            this.prerequisiteAchievementIdentifier = prerequisiteAchievementIdentifier;
-            this.lunarCoinReward = lunarCoinReward;
-            this.serverTrackerType = serverTrackerType;
         }
     }
     public partial class AchievementDef
     {
-        public string identifier;
         public string unlockableRewardIdentifier;
         public Type type;
-        public string nameToken;
-        public string descriptionToken;
     }
     public static partial class AchievementManager
     {
@@ -177,15 +161,7 @@ namespace RoR2
                 {
                     var attribute = type.GetCustomAttribute<RegisterAchievementAttribute>(false);
                     if (attribute == null) continue;
-                    string upper = attribute.identifier.ToUpperInvariant();
-                    defs.Add(new AchievementDef
-                    {
-                        identifier = attribute.identifier,
-                        unlockableRewardIdentifier = attribute.unlockableRewardIdentifier,
-                        type = type,
-                        nameToken = "ACHIEVEMENT_" + upper + "_NAME",
-                        descriptionToken = "ACHIEVEMENT_" + upper + "_DESCRIPTION"
-                    });
+                    defs.Add(new AchievementDef { unlockableRewardIdentifier = attribute.unlockableRewardIdentifier, type = type });
                 }
             }
         }

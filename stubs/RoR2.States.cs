@@ -13,10 +13,6 @@ namespace EntityStates
         Any = 0,
         Skill = 1,
         PrioritySkill = 2,
-        Pain = 3,
-        Stun = 4,
-        Frozen = 5,
-        Vehicle = 6,
         Death = 7
     }
     [Serializable]
@@ -37,8 +33,6 @@ namespace EntityStates
         public T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
-        public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -55,7 +49,6 @@ namespace EntityStates
     {
         public float damageStat;
         public float attackSpeedStat = 1f;
-        public float critStat;
         public override void OnEnter()
         {
             base.OnEnter();
@@ -63,7 +56,6 @@ namespace EntityStates
             if (!body) return;
             damageStat = body.damage;
             attackSpeedStat = body.attackSpeed;
-            critStat = body.crit;
         }
         /// <summary>The body's InputBankTest aim, else the transform's forward.</summary>
         public Ray GetAimRay()
@@ -84,17 +76,14 @@ namespace EntityStates
     }
     public partial class BaseSkillState : BaseState
     {
-        /// <summary>The skill slot that entered this state.</summary>
-        public GenericSkill activatorSkillSlot;
     }
 }
 
 namespace EntityStates.Mage
 {
-    /// <summary>The Mage's hover: shows the model's "JetOn" child while running, hides it on exit, slows the fall.</summary>
+    /// <summary>The Mage's hover: shows the model's "JetOn" child while running, hides it on exit.</summary>
     public partial class JetpackOn : BaseState
     {
-        public static float hoverVelocity = -1f;
         public Transform jetOnEffect;
         public override void OnEnter()
         {
@@ -106,15 +95,6 @@ namespace EntityStates.Mage
             if (!jetOnEffect) return;
             jetOnEffect.gameObject.SetActive(true);
             foreach (var particles in jetOnEffect.GetComponentsInChildren<ParticleSystem>()) particles.Play();
-        }
-        public override void FixedUpdate()
-        {
-            base.FixedUpdate();
-            var motor = characterMotor;
-            if (!motor) return;
-            var velocity = motor.velocity;
-            velocity.y = Mathf.Max(velocity.y, hoverVelocity);
-            motor.velocity = velocity;
         }
         public override void OnExit()
         {
@@ -273,7 +253,6 @@ namespace RoR2
             var machine = EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName);
             if (!machine || !machine.CanInterruptState(def.interruptPriority)) return false;
             var state = EntityStateCatalog.InstantiateState(def.activationState.stateType);
-            if (state is EntityStates.BaseSkillState skillState) skillState.activatorSkillSlot = this;
             stock -= def.stockToConsume;
             if (cooldownRemaining <= 0f) cooldownRemaining = def.baseRechargeInterval;
             castMachine = machine;

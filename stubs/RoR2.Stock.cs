@@ -185,7 +185,7 @@ namespace RoR2
                 var collider = box.AddComponent<CapsuleCollider>();
                 collider.radius = 0.4f; collider.height = 1.7f;
                 var hurtBox = box.AddComponent<HurtBox>();
-                hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group;
+                hurtBox.healthComponent = health;
                 group.hurtBoxes = new[] { hurtBox };
                 group.mainHurtBox = hurtBox;
             }

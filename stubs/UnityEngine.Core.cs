@@ -99,11 +99,11 @@ namespace UnityEngine
     }
 
     [Flags]
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum PrimitiveType { Sphere = 0 }
 
-    public enum Space { World = 0, Self = 1 }
+    public enum Space { Self = 1 }
 
     public sealed partial class GameObject : Object
     {
@@ -422,7 +422,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => parentRef; set => SetParent(value, true); }
+        public Transform parent => parentRef;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         /// A descendant by '/'-separated path of child names, or null.
@@ -447,7 +447,6 @@ namespace UnityEngine
         public Vector3 lossyScale => (object)parentRef == null ? localScale : Vector3.Scale(parentRef.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 v = localPosition + localRotation * Vector3.Scale(localScale, p);
@@ -469,11 +468,8 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
-            Quaternion q = Quaternion.Euler(eulers.x, eulers.y, eulers.z);
-            if (relativeTo == Space.Self) localRotation = localRotation * q;
-            else rotation = q * rotation;
+            localRotation = localRotation * Quaternion.Euler(eulers.x, eulers.y, eulers.z);
         }
-        public void SetParent(Transform p) => SetParent(p, true);
         /// Reparents; keeps the world pose when asked, and sends the activation messages the move causes.
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -709,8 +705,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static int seq;
         private static bool unsorted;
-        /// Raised once per fixed step before behaviours' FixedUpdate.
-        public static event Action fixedUpdate;
 
         internal static void Track(Behaviour b)
         {
@@ -761,8 +755,6 @@ namespace UnityEngine
                 try
                 {
                     RunStarts();
-                    try { fixedUpdate?.Invoke(); }
-                    catch (Exception e) { Debug.LogCaught(e); }
                     Pass(m => m.FixedUpdate);
                 }
                 finally { Time.inFixedStep = false; }
@@ -797,7 +789,7 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Frame(deltaTime);
         }
 
-        /// Destroys every live object at once and resets Time (for tests). fixedUpdate subscribers are kept.
+        /// Destroys every live object at once and resets Time (for tests).
         public static void Reset()
         {
             foreach (Object o in Object.LiveObjects())
@@ -815,7 +807,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3 }
 
     public static partial class Debug
     {

@@ -5,11 +5,11 @@ using System;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemScalingMode { Local = 1, Shape = 2 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1 }
+    public enum ParticleSystemCurveMode { Curve = 1, TwoConstants = 3 }
 
     public partial class ParticleSystemRenderer : Renderer
     {
@@ -21,11 +21,11 @@ namespace UnityEngine
     public partial class ParticleSystem : Component
     {
         // Module settings live on the system (the module structs are views of it), so Instantiate copies keep them.
-        internal bool loop = true, playOnAwake = true, emissionEnabled = true, shapeEnabled = true, velocityEnabled, colorEnabled, sizeEnabled;
+        internal bool loop = true, playOnAwake = true, velocityEnabled, colorEnabled, sizeEnabled;
         internal float duration = 5f, shapeRadius = 1f, radiusThickness = 1f, angle = 25f;
         internal int maxParticles = 1000;
         internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, rateOverTime = 10f, rateOverDistance = 0f, sizeOverLifetimeSize = 1f;
-        internal MinMaxCurve velX, velY, velZ, orbitalX, orbitalY, orbitalZ;
+        internal MinMaxCurve velY, orbitalX, orbitalY;
         internal MinMaxGradient startColor = Color.white, colorOverLifetimeColor = Color.white;
         internal ParticleSystemSimulationSpace simulationSpace, velocitySpace;
         internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
@@ -62,7 +62,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.particleCount = 0;
             }
         }
-        public void Clear(bool withChildren = true) { foreach (var p in Targets(withChildren)) p.particleCount = 0; }
         public void Emit(int count) => particleCount = Math.Min(maxParticles, particleCount + Math.Max(0, count));
 
         public partial struct MinMaxCurve
@@ -73,7 +72,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -115,7 +113,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => ps.rateOverDistance; set => ps.rateOverDistance = value; }
             public void SetBursts(Burst[] bursts) => ps.bursts = (Burst[])bursts.Clone();
@@ -125,7 +122,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal ShapeModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.shapeEnabled; set => ps.shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => ps.shapeType; set => ps.shapeType = value; }
             public float radius { get => ps.shapeRadius; set => ps.shapeRadius = value; }
             public float radiusThickness { get => ps.radiusThickness; set => ps.radiusThickness = value; }
@@ -138,12 +134,9 @@ namespace UnityEngine
             internal VelocityOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.velocityEnabled; set => ps.velocityEnabled = value; }
             public ParticleSystemSimulationSpace space { get => ps.velocitySpace; set => ps.velocitySpace = value; }
-            public MinMaxCurve x { get => ps.velX; set => ps.velX = value; }
             public MinMaxCurve y { get => ps.velY; set => ps.velY = value; }
-            public MinMaxCurve z { get => ps.velZ; set => ps.velZ = value; }
             public MinMaxCurve orbitalX { get => ps.orbitalX; set => ps.orbitalX = value; }
             public MinMaxCurve orbitalY { get => ps.orbitalY; set => ps.orbitalY = value; }
-            public MinMaxCurve orbitalZ { get => ps.orbitalZ; set => ps.orbitalZ = value; }
         }
 
         public partial struct ColorOverLifetimeModule

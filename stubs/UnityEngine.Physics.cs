@@ -13,13 +13,11 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public abstract partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Bounds bounds => WorldBounds();
         internal abstract Bounds WorldBounds();
         /// The point of the solid nearest to p (p itself when inside).
@@ -53,7 +51,7 @@ namespace UnityEngine
 
     public partial class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public float radius { get; set; } = 0.5f;
         Vector3 C => transform.TransformPoint(center);
         float R => radius * MaxScale();
@@ -72,7 +70,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        public int direction { get; } = 1;
         /// World end points of the inner segment and the world radius.
         void Shape(out Vector3 a, out Vector3 b, out float r)
         {
@@ -117,7 +115,7 @@ namespace UnityEngine
 
     public partial class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public Vector3 size { get; set; } = Vector3.one;
         /// World centre, unit axes and half extents of the oriented box.
         Vector3 Shape(Vector3[] axes, float[] half)
@@ -162,10 +160,9 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5, AllLayers = -1;
 
-        /// Enabled colliders on active objects whose layer is in the mask (triggers skipped only for Ignore).
-        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query) =>
-            Object.FindObjectsOfType<Collider>().Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
+        /// Enabled colliders on active objects whose layer is in the mask (there are no triggers).
+        static IEnumerable<Collider> Candidates(int layerMask) =>
+            Object.FindObjectsOfType<Collider>().Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -176,7 +173,7 @@ namespace UnityEngine
             hitInfo = default;
             float best = maxDistance;
             bool any = false;
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (var c in Candidates(layerMask))
             {
                 if ((c.Closest(ray.origin) - ray.origin).sqrMagnitude < 1e-12f) continue;
                 if (c.Intersect(ray, out float d, out Vector3 n) && d <= best)
@@ -212,10 +209,10 @@ namespace UnityEngine
         static bool Overlaps(Collider c, Vector3 a, Vector3 b, float radius) => Distance(c, a, b, out _, out _) <= radius;
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Any(c => Overlaps(c, start, end, radius));
+            => Candidates(layerMask).Any(c => Overlaps(c, start, end, radius));
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Where(c => Overlaps(c, position, position, radius)).ToArray();
+            => Candidates(layerMask).Where(c => Overlaps(c, position, position, radius)).ToArray();
 
         /// Swept capsule: advances by the free gap (at least 0.02 per step), then bisects to the first touching distance.
         /// Colliders the capsule already overlaps at the start are not hit, as in Unity.
@@ -225,7 +222,7 @@ namespace UnityEngine
             Vector3 dir = direction.normalized, mid = (point1 + point2) * 0.5f;
             float best = maxDistance;
             bool any = false;
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (var c in Candidates(layerMask))
             {
                 if (Overlaps(c, point1, point2, radius)) continue;
                 Bounds box = c.bounds;

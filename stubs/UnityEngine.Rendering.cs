@@ -7,26 +7,26 @@ using StbImageSharp;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { LessEqual = 4 }
+    public enum CullMode { Off = 0 }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum MeshTopology { Triangles = 0 }
+    public enum LineAlignment { View = 0 }
+    public enum LightType { Point = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     public partial class Shader : Object
     {
@@ -54,7 +54,6 @@ namespace UnityEngine
             textures = new Dictionary<string, Texture>(s.textures); tags = new Dictionary<string, string>(s.tags); keywords = new HashSet<string>(s.keywords);
         }
         internal override Object CloneObject() { var copy = (Material)base.CloneObject(); copy.CopyValues(this); return copy; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         public void SetColor(string name, Color value) => colors[name] = value;
@@ -91,9 +90,7 @@ namespace UnityEngine
         Color[] cpu;
         static Texture2D white, black;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Reinit(width, height); }
-        public TextureFormat format { get; private set; }
-        public bool isReadable => cpu != null;
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Reinit(width, height); }
         public static Texture2D whiteTexture => white ? white : white = Solid("UnityWhite", Color.white);
         public static Texture2D blackTexture => black ? black : black = Solid("UnityBlack", Color.black);
         static Texture2D Solid(string name, Color color)
@@ -137,7 +134,6 @@ namespace UnityEngine
         internal void Load(ImageResult image, bool markNonReadable)
         {
             Reinit(image.Width, image.Height);
-            format = TextureFormat.RGBA32;
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                 {
@@ -165,11 +161,9 @@ namespace UnityEngine
     public partial class RenderTexture : Texture
     {
         public static RenderTexture active;
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
         {
-            this.width = width; this.height = height; this.depth = depth; this.format = format; gpu = new Color[width * height];
+            this.width = width; this.height = height; gpu = new Color[width * height];
         }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
             => new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
@@ -193,9 +187,8 @@ namespace UnityEngine
     public partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
-            => new Sprite { texture = texture, rect = rect };
+            => new Sprite { texture = texture };
     }
 
     public partial struct BoneWeight
@@ -263,7 +256,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
+        public Material[] sharedMaterials => (Material[])mats.Clone();
         public Material sharedMaterial
         {
             get => mats.Length > 0 ? mats[0] : null;
@@ -283,14 +276,7 @@ namespace UnityEngine
 
     public partial class MeshFilter : Component
     {
-        Mesh own;
         public Mesh sharedMesh { get; set; }
-        /// Like Unity: the first access gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get { if (sharedMesh && own != sharedMesh) sharedMesh = own = Instantiate(sharedMesh); return sharedMesh; }
-            set => sharedMesh = own = value;
-        }
     }
 
     public partial class MeshRenderer : Renderer

@@ -7,8 +7,7 @@ public static partial class AkSoundEngine
 {
     private static readonly string[] stockEvents =
     {
-        "Play_mage_m1_shoot", "Play_mage_m2_charge", "Play_mage_m2_shoot", "Play_mage_shift_start",
-        "Play_mage_shift_stop", "Play_mage_R_start", "Play_UI_podSlam", "Play_UI_podImpact"
+        "Play_mage_m1_shoot", "Play_mage_m2_charge", "Play_mage_shift_start", "Play_mage_shift_stop"
     };
     /// <summary>Event names the engine knows (tests may edit it; Reset restores it).</summary>
     public static readonly HashSet<string> Bank = new HashSet<string>(stockEvents);

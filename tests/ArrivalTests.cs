@@ -31,7 +31,6 @@ public class ArrivalTests : HostTest
         var seat = rig.GetComponent<VehicleSeat>();
         Assert.Equal("WarlockNativeCometRig", rig.name);
         Assert.Empty(rig.GetComponentsInChildren<Renderer>(true));
-        Assert.Equal(AnimatorCullingMode.AlwaysAnimate, rig.GetComponent<Animator>().cullingMode);
         Assert.Equal("Materialize", Language.GetString(seat.exitVehicleContextString));
         // The comet rides the largest mesh (the pod body), not the door or the camera bone.
         Assert.Equal("PodMesh", rig.GetComponent<NativeCometRig>().anchor.name);

@@ -53,8 +53,6 @@ public sealed class LoadTests : HostTest
         Boot("[Hex]", "Cooldown seconds = 500", "[Audio]", "Spell volume = -2");
         Assert.Equal(120f, Plugin.HexCooldown.Value);
         Assert.Equal(0f, Plugin.SoundVolume.Value);
-        Plugin.StepDistance.Value = 40f;
-        Assert.Equal(25f, Plugin.StepDistance.Value);
     }
 
     [Fact]

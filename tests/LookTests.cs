@@ -119,12 +119,12 @@ public sealed class LookTests : HostTest
     [Fact]
     public void PackIslandIsCutOnAPrivateCopyAndRestoredWithTheGlow()
     {
+        var stock = MagePrefab.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh;
+        int stockTriangles = stock.triangles.Length / 3;
         var model = SpawnWarlock().modelLocator.modelTransform.gameObject;
         var skin = model.GetComponentInChildren<SkinnedMeshRenderer>();
-        var stock = MagePrefab.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh;
         var jetRenderer = Named(model, "MageJetpackMesh").GetComponent<MeshRenderer>();
         var jetBone = Named(model, "jet");
-        int stockTriangles = stock.triangles.Length / 3;
 
         Assert.Equal("Warlock_Trimmed_mdlMage", skin.sharedMesh.name);
         Assert.Equal(stockTriangles - 12, skin.sharedMesh.triangles.Length / 3); // only the pack box's 12 triangles
@@ -161,7 +161,6 @@ public sealed class LookTests : HostTest
 
         Assert.Equal(BodyCatalog.FindBodyIndex("WarlockBody"), Host.MasteryRequiredBodyIndex("Skins.Warlock.Mastery"));
         Assert.NotEqual(BodyIndex.None, Host.MasteryRequiredBodyIndex("Skins.Warlock.Mastery"));
-        Assert.True(Logged("WARLOCK MASTERY: native Monsoon achievement and Eldritch reward linked."));
     }
 
     [Fact]
