@@ -317,8 +317,9 @@ namespace WarlockMod
                 renderer.sharedMaterial = material; renderer.renderMode = ParticleSystemRenderMode.Billboard; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false;
                 // The clone becomes the registered prefab; the template exists only to build it
                 // and is always destroyed by the finally block, even on failure.
-                prefab = R2API.PrefabAPI.InstantiateClone(template, "WarlockMistyStepCloud", false);
-                if (!R2API.ContentAddition.AddEffect(prefab)) throw new InvalidOperationException("Could not register mist effect.");
+                var clone = R2API.PrefabAPI.InstantiateClone(template, "WarlockMistyStepCloud", false);
+                if (!R2API.ContentAddition.AddEffect(clone)) throw new InvalidOperationException("Could not register mist effect.");
+                prefab = clone;
             }
             finally { UnityEngine.Object.DestroyImmediate(template); }
         }

@@ -37,6 +37,7 @@ namespace WarlockMod
                                     break;
                                 }
                             }
+                            if (shader) break;
                         }
                     }
                 }
