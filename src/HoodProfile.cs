@@ -308,7 +308,7 @@ namespace WarlockMod
                 var main = particles.main; main.loop = false; main.duration = 0.15f; main.playOnAwake = true; main.simulationSpace = ParticleSystemSimulationSpace.World;
                 main.startLifetime = new ParticleSystem.MinMaxCurve(0.65f, 1.1f); main.startSize = new ParticleSystem.MinMaxCurve(1.3f, 2.4f); main.startSpeed = new ParticleSystem.MinMaxCurve(0.5f, 1.6f);
                 main.startRotation = new ParticleSystem.MinMaxCurve(0, Mathf.PI * 2f); main.startColor = new Color(0.19f, 0.36f, 0.25f, 0.85f); main.maxParticles = 48;
-                var emission = particles.emission; emission.rateOverTime = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst(0, (short)36) });
+                var emission = particles.emission; emission.rateOverTime = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst(0, 36) });
                 var shape = particles.shape; shape.shapeType = ParticleSystemShapeType.Sphere; shape.radius = 0.65f;
                 var color = particles.colorOverLifetime; color.enabled = true; var gradient = new Gradient();
                 gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) }, new[] { new GradientAlphaKey(0.85f, 0), new GradientAlphaKey(0.6f, 0.35f), new GradientAlphaKey(0, 1) });

@@ -1,4 +1,3 @@
-using BepInEx;
 using EntityStates;
 using KinematicCharacterController;
 using RoR2;

@@ -61,7 +61,7 @@ namespace WarlockMod
             module.simulationSpace = ParticleSystemSimulationSpace.World;
             ParticleSystem.EmissionModule emission = particles.emission;
             emission.rateOverTime = 0f;
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)14) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 14) });
             ParticleSystem.ShapeModule shape = particles.shape;
             shape.shapeType = ParticleSystemShapeType.Sphere;
             shape.radius = 0.1f;

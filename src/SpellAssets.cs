@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using RoR2;
 using UnityEngine;
 
 namespace WarlockMod;

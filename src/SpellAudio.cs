@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using RoR2;
 using UnityEngine;
 
 namespace WarlockMod;

@@ -1,18 +1,13 @@
 using System;
-using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
 using EntityStates;
 using R2API;
 using RoR2;
 using RoR2.Skills;
-using RoR2.UI;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Rendering;
 
 namespace WarlockMod
