@@ -19,7 +19,7 @@ namespace WarlockMod
         {
             this.skin = skin;
             Source = skin.sharedMesh;
-            Mesh dense = null;
+            Mesh baked = null;
             try
             {
                 // An unreadable mesh or a missing chest bone leaves the renderer on its source
@@ -29,22 +29,22 @@ namespace WarlockMod
                     return;
                 }
 
-                dense = new Mesh();
+                baked = new Mesh();
                 // The baked pose is used so island bounds follow the posed model, not the bind
                 // pose.
-                skin.BakeMesh(dense);
+                skin.BakeMesh(baked);
                 int[] root;
-                Vector3[] localVertices = dense.vertices;
-                var original = Source.vertexCount;
+                Vector3[] localVertices = baked.vertices;
+                var vertexCount = Source.vertexCount;
                 // Baked vertices must map one to one onto source indices, or the island ids below
                 // would point at the wrong vertices.
-                if (localVertices.Length != original)
+                if (localVertices.Length != vertexCount)
                 {
                     return;
                 }
 
-                root = new int[original];
-                for (var vertex = 0; vertex < original; vertex += 1)
+                root = new int[vertexCount];
+                for (var vertex = 0; vertex < vertexCount; vertex += 1)
                 {
                     root[vertex] = vertex;
                 }
@@ -53,7 +53,7 @@ namespace WarlockMod
                 // that split UVs or normals do not split an island. For example, 0.1234 and 0.1236
                 // both round to 124.
                 var topology = new Dictionary<(int, int, int), int>();
-                for (var vertex = 0; vertex < original; vertex += 1)
+                for (var vertex = 0; vertex < vertexCount; vertex += 1)
                 {
                     var point = localVertices[vertex];
                     var cell = (Mathf.RoundToInt(point.x * 1000f), Mathf.RoundToInt(point.y * 1000f), Mathf.RoundToInt(point.z * 1000f));
@@ -67,7 +67,7 @@ namespace WarlockMod
                 }
 
                 var originalSubmeshes = new List<int[]>();
-                var original_triangle_vertices = 0;
+                var originalTriangleVertices = 0;
                 for (var sub = 0; sub < Source.subMeshCount; sub += 1)
                 {
                     // A submesh that is not triangle topology aborts the cut, since indices are
@@ -79,7 +79,7 @@ namespace WarlockMod
 
                     var indices = Source.GetTriangles(sub);
                     originalSubmeshes.Add(indices);
-                    original_triangle_vertices += indices.Length;
+                    originalTriangleVertices += indices.Length;
                     for (var triangle = 0; triangle < indices.Length; triangle += 3)
                     {
                         Union(indices[triangle], indices[triangle + 1], ref root);
@@ -88,7 +88,7 @@ namespace WarlockMod
                 }
 
                 var islands = new Dictionary<int, Island>();
-                for (var vertex = 0; vertex < original; vertex += 1)
+                for (var vertex = 0; vertex < vertexCount; vertex += 1)
                 {
                     var island = Find(vertex, ref root);
                     if (!islands.TryGetValue(island, out var bounds))
@@ -138,7 +138,7 @@ namespace WarlockMod
 
                 // No cut, or a cut of more than 35% of the triangles, is rejected as a
                 // misdetection. The island bounds are logged to help tune the region limits.
-                if (removed == 0 || removed > original_triangle_vertices * 0.35f)
+                if (removed == 0 || removed > originalTriangleVertices * 0.35f)
                 {
                     foreach (var island in islands)
                     {
@@ -149,7 +149,7 @@ namespace WarlockMod
 
                     Debug.LogWarning("WARLOCK PACK MESH: no conservative cut accepted; mesh=" + Source.name
                         + ", islands=" + islands.Count + ", candidate triangles=" + (removed / 3)
-                        + "/" + (original_triangle_vertices / 3));
+                        + "/" + (originalTriangleVertices / 3));
                     return;
                 }
 
@@ -182,10 +182,10 @@ namespace WarlockMod
             }
             finally
             {
-                if (dense)
+                if (baked)
                 {
                     // The baked mesh is temporary and is destroyed on every exit path.
-                    UnityEngine.Object.Destroy(dense);
+                    UnityEngine.Object.Destroy(baked);
                 }
             }
         }

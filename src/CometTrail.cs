@@ -97,10 +97,10 @@ namespace WarlockMod
             // example, diameter 1.8 at speed 63 gives 12.6 / 63 = 0.2 s, clamped to the range 0.06
             // to 0.35.
             var duration = Mathf.Clamp(diameter * 7f / Mathf.Max(1f, speed), .06f, .35f);
-            var green_main = green.main;
-            green_main.startLifetime = new ParticleSystem.MinMaxCurve(duration * .6f, duration);
-            var smoke_main = smoke.main;
-            smoke_main.startLifetime = duration;
+            var greenMain = green.main;
+            greenMain.startLifetime = new ParticleSystem.MinMaxCurve(duration * .6f, duration);
+            var smokeMain = smoke.main;
+            smokeMain.startLifetime = duration;
             ribbon.time = duration;
             // The root follows the shot, but the particles use world simulation space, so already
             // emitted particles stay behind.

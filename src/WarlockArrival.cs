@@ -26,21 +26,21 @@ namespace WarlockMod {
             }
             // Registered as a networked prefab so clients spawn the same rig the server does.
             GameObject rig = PrefabAPI.InstantiateClone(source, "WarlockNativeCometRig", true);
-            NativeCometRig animation = rig.AddComponent<NativeCometRig>();
+            NativeCometRig cometRig = rig.AddComponent<NativeCometRig>();
             var original = rig.GetComponent<SurvivorPodController>();
             // Fallback anchor when no renderer is found below: the pod's camera bone, else the rig
             // root.
-            animation.anchor = original && original.cameraBone ? original.cameraBone : rig.transform;
+            cometRig.anchor = original && original.cameraBone ? original.cameraBone : rig.transform;
             var renderers = rig.GetComponentsInChildren<Renderer>(true);
-            float found = 0f;
+            float largest = 0f;
             // The comet follows whichever mesh has the largest bounds, on the assumption that it
             // is the pod body the stock animations move; squared size is enough for the
             // comparison.
             foreach (var renderer in renderers) {
                 if ((renderer is MeshRenderer || renderer is SkinnedMeshRenderer) &&
-                    renderer.bounds.size.sqrMagnitude > found) {
-                    found = renderer.bounds.size.sqrMagnitude;
-                    animation.anchor = renderer.transform;
+                    renderer.bounds.size.sqrMagnitude > largest) {
+                    largest = renderer.bounds.size.sqrMagnitude;
+                    cometRig.anchor = renderer.transform;
                 }
             }
             // Renderers are removed only after the anchor search, because that search reads their
@@ -234,10 +234,10 @@ namespace WarlockMod {
 
         public override void FixedUpdate() {
             base.FixedUpdate();
-            var body = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            var bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
             // The weapon stays locked only while the body machine is still materializing; any
             // other body state releases it.
-            if (isAuthority && body && !(body.state is WarlockMaterialize)) {
+            if (isAuthority && bodyMachine && !(bodyMachine.state is WarlockMaterialize)) {
                 outer.SetNextStateToMain();
             }
         }
