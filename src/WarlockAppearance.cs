@@ -323,8 +323,8 @@ public sealed class WarlockAppearance : MonoBehaviour {
                 Vector3[] points = new Vector3[14];
                 // The rim follows column 0 down rows 0 to 6, then column 12 back up rows 6 to 0,
                 // giving 14 points that match the line's position count.
-                for (int column = 0; column < 7; column++) points[column] = HoodPoint(column, 0, fit);
-                for (int column = 0; column < 7; column++) points[7 + column] = HoodPoint(6 - column, 12, fit);
+                for (int row = 0; row < HoodProfile.Rows; row++) points[row] = HoodPoint(row, 0, fit);
+                for (int row = 0; row < HoodProfile.Rows; row++) points[HoodProfile.Rows + row] = HoodPoint(6 - row, 12, fit);
                 rim.SetPositions(points);
                 TrackRenderer(rim);
             }
@@ -404,9 +404,8 @@ public sealed class WarlockAppearance : MonoBehaviour {
         } catch (System.Exception exception) {
             Debug.LogWarning("Warlock hood baked fitting unavailable: " + exception.Message);
         } finally { if (baked) Destroy(baked); }
-        var fallback = HoodProfile.Fallback;
         Debug.Log("WARLOCK HOOD FIT: collar-reaching rounded fallback, width=0.29m, bottom=-0.145m, crown=0.215m.");
-        return fallback;
+        return HoodProfile.Fallback;
     }
 
     private static float HeadWeight(Transform[] bones, Transform head, int index, float weight)
@@ -423,15 +422,15 @@ public sealed class WarlockAppearance : MonoBehaviour {
         var triangles = new List<int>();
         // Two 7x13 grids give 182 vertices and 6x12 quads each, so 864 indices. The second shell
         // has opposite winding so it faces the other way.
-        for (int sideValue = 0; sideValue < 2; sideValue++) {
+        for (int shell = 0; shell < 2; shell++) {
             int offset = vertices.Count;
-            for (int row = 0; row < 7; row++) for (int column = 0; column < 13; column++) {
+            for (int row = 0; row < HoodProfile.Rows; row++) for (int column = 0; column < HoodProfile.Columns; column++) {
                     vertices.Add(HoodPoint(row, column, fit)); uvs.Add(new Vector2(column / 12f, row / 6f));
                 }
             for (int row = 0; row < 6; row++) for (int column = 0; column < 12; column++) {
-                    int a = offset + row * 13 + column, b = a + 1, c = a + 13, d = c + 1;
+                    int a = offset + row * HoodProfile.Columns + column, b = a + 1, c = a + HoodProfile.Columns, d = c + 1;
                     // Front and back are two distinct cloth shells joined at the side seams.
-                    if (sideValue == 0) triangles.AddRange(new[] { a, c, b, b, c, d });
+                    if (shell == 0) triangles.AddRange(new[] { a, c, b, b, c, d });
                     else triangles.AddRange(new[] { a, b, c, b, d, c });
                 }
         }
