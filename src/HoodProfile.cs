@@ -95,10 +95,10 @@ namespace WarlockMod
             gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) },
                 new[] { new GradientAlphaKey(0, 0), new GradientAlphaKey(0.85f, 0.2f), new GradientAlphaKey(0, 1) });
             color.color = gradient;
-            var rendererRef = particles.GetComponent<ParticleSystemRenderer>();
-            rendererRef.sharedMaterial = dark ? SpellAssets.SmokeMaterial : SpellAssets.HexMistMaterial;
-            rendererRef.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            rendererRef.receiveShadows = false;
+            var renderer = particles.GetComponent<ParticleSystemRenderer>();
+            renderer.sharedMaterial = dark ? SpellAssets.SmokeMaterial : SpellAssets.HexMistMaterial;
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
             return particles;
         }
         internal static void SetActive(ParticleSystem particles, bool active)
@@ -113,7 +113,7 @@ namespace WarlockMod
 
     public sealed class JetpackMagic : MonoBehaviour
     {
-        private static readonly FieldInfo JetEffect = typeof(JetpackOn).GetField("jetOnEffect", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+        private static readonly FieldInfo JetEffectField = typeof(JetpackOn).GetField("jetOnEffect", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
         private static readonly string[] JetNames = { "JetOn", "JetsOn", "JetOff", "JetsOff" };
         private EntityStateMachine[] machines;
         private bool warned;
@@ -141,20 +141,17 @@ namespace WarlockMod
             if (machines == null) return;
             foreach (var machine in machines) if (machine.state is JetpackOn jetpack)
             {
-                // The jet effect is read by reflection; if that field is missing, JetEffect is
+                // The jet effect is read by reflection; if that field is missing, JetEffectField is
                 // null and the lookup falls back to the JetOn child.
-                var jetEffect = JetEffect?.GetValue(jetpack) as Transform;
-                var currentBody = GetComponent<CharacterBody>();
-                var currentModelLocator = currentBody ? currentBody.modelLocator : null;
-                var currentModel = currentModelLocator ? currentModelLocator.modelTransform : null;
-                if (!jetEffect && currentModel)
+                var jetEffect = JetEffectField?.GetValue(jetpack) as Transform;
+                if (!jetEffect && model)
                 {
-                    var childLocator = currentModel.GetComponent<ChildLocator>();
+                    var childLocator = model.GetComponent<ChildLocator>();
                     if (childLocator) jetEffect = childLocator.FindChild("JetOn");
                 }
                 // Only an effect under this body or its model is hidden, so effects from other
                 // objects are left untouched.
-                if (jetEffect && (jetEffect.IsChildOf(transform) || currentModel && jetEffect.IsChildOf(currentModel)))
+                if (jetEffect && (jetEffect.IsChildOf(transform) || model && jetEffect.IsChildOf(model)))
                 {
                     SuppressNativeFlames.Hide(jetEffect); return;
                 }
@@ -260,8 +257,8 @@ namespace WarlockMod
             gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) },
                 new[] { new GradientAlphaKey(0, 0), new GradientAlphaKey(0.85f, 0.2f), new GradientAlphaKey(0, 1) });
             colorModule.color = gradient;
-            var rendererRef = particles.GetComponent<ParticleSystemRenderer>();
-            rendererRef.sharedMaterial = material; rendererRef.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; rendererRef.receiveShadows = false;
+            var renderer = particles.GetComponent<ParticleSystemRenderer>();
+            renderer.sharedMaterial = material; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false;
             return particles;
         }
         /// <summary>

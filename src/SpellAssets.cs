@@ -97,15 +97,9 @@ internal static class SpellAssets
         cloud.Apply(false, true);
         SmokeMaterial = NativeVfxMaterials.Create("WarlockSmoke", false);
         SmokeMaterial.mainTexture = cloud;
-        Tint(SmokeMaterial, Color.white);
+        NativeVfxMaterials.Tint(SmokeMaterial, Color.white);
         HexMistMaterial = NativeVfxMaterials.Create("WarlockBrightHexMist", true);
         HexMistMaterial.mainTexture = cloud;
         NativeVfxMaterials.Tint(HexMistMaterial, Color.white);
-    }
-
-    private static void Tint(Material material, Color color)
-    {
-        if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", color);
-        if (material.HasProperty("_Color")) material.SetColor("_Color", color);
     }
 }
