@@ -118,7 +118,7 @@ public sealed class CastHadar : Cast
         // Radius and tick rate both grow with attack speed through HadarScaling; a faster tick
         // shortens the interval.
         h.radius = Plugin.HadarRadius.Value * HadarScaling.RadiusMultiplier(attackSpeedStat);
-        h.interval = .5f / HadarScaling.TickRateMultiplier(attackSpeedStat);
+        h.interval = HadarZone.BaseInterval / HadarScaling.TickRateMultiplier(attackSpeedStat);
         h.team = GetTeam();
     }
 }
@@ -135,7 +135,7 @@ public sealed class HadarZone : MonoBehaviour
     private readonly RitualTimeline timeline = new RitualTimeline();
     internal float radius;
     internal float interval;
-    private const float BaseInterval = .5f;
+    internal const float BaseInterval = .5f;
 
     /// <summary>
     /// Zones made anywhere but the server destroy themselves at once.

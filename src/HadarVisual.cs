@@ -149,9 +149,7 @@ namespace WarlockMod
                 LineRenderer dark=tendrils[tendril*2], green=tendrils[tendril*2+1];
                 for(int point=0;point<TendrilPoints;point++)
                 {
-                    // 31 is TendrilPoints minus one, so the last point lands at grow; changing
-                    // TendrilPoints needs this divisor changed too.
-                    float p=point/31f*grow;
+                    float p=point/(TendrilPoints-1f)*grow;
                     float spiral=p*16f-age*2.5f+tendril;
                     // The sin(p*PI) factor keeps the spiral wobble zero at both the center and the
                     // tip, widest halfway out.
