@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WarlockMod.Tests;
 
-/// <summary>Jobs 7, 8, 9 and 11: hover flames and pack cut, costume, skins/mastery/tooltip, selection display.</summary>
+/// <summary>Hover flames and pack cut, costume, skins/mastery/tooltip, selection display.</summary>
 public sealed class LookTests : HostTest
 {
     private CharacterBody SpawnWarlock()
