@@ -144,11 +144,7 @@ namespace WarlockMod
                 // The jet effect is read by reflection; if that field is missing, JetEffectField is
                 // null and the lookup falls back to the JetOn child.
                 var jetEffect = JetEffectField?.GetValue(jetpack) as Transform;
-                if (!jetEffect && model)
-                {
-                    var childLocator = model.GetComponent<ChildLocator>();
-                    if (childLocator) jetEffect = childLocator.FindChild("JetOn");
-                }
+                if (!jetEffect && locator) jetEffect = locator.FindChild("JetOn");
                 // Only an effect under this body or its model is hidden, so effects from other
                 // objects are left untouched.
                 if (jetEffect && (jetEffect.IsChildOf(transform) || model && jetEffect.IsChildOf(model)))
@@ -292,7 +288,7 @@ namespace WarlockMod
             // be used on it afterwards.
             texture.Apply(false, true);
             var material = NativeVfxMaterials.Create("WarlockSilverVioletMist", false);
-            material.mainTexture = texture; if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", Color.white); if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
+            material.mainTexture = texture; NativeVfxMaterials.Tint(material, Color.white);
             var template = new GameObject("WarlockMistTemplate");
             try
             {
